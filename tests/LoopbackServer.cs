@@ -7,11 +7,11 @@ using System.Threading.Tasks;
 
 namespace VBrowserLauncher.Tests
 {
-    /// <summary>Servidor HTTP mínimo em 127.0.0.1: caminho -> (status, corpo); o resto é 404.</summary>
+    /// <summary>Servidor HTTP mínimo em 127.0.0.1: caminho -> corpo (200); o resto é 404.</summary>
     internal sealed class LoopbackServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
-        private readonly Dictionary<string, (int Status, byte[] Body)> routes = new Dictionary<string, (int, byte[])>();
+        private readonly Dictionary<string, byte[]> routes = new Dictionary<string, byte[]>();
         public readonly string BaseUrl;
 
         public LoopbackServer()
@@ -22,8 +22,8 @@ namespace VBrowserLauncher.Tests
             Task.Run(Serve);
         }
 
-        public void Add(string path, string body, int status = 200) { Add(path, Encoding.UTF8.GetBytes(body), status); }
-        public void Add(string path, byte[] body, int status = 200) { routes["/" + path] = (status, body); }
+        public void Add(string path, string body) { Add(path, Encoding.UTF8.GetBytes(body)); }
+        public void Add(string path, byte[] body) { routes["/" + path] = body; }
 
         /// <summary>Porta livre agora (nada escuta nela até alguém abrir).</summary>
         public static int FreePort()
@@ -42,8 +42,11 @@ namespace VBrowserLauncher.Tests
                 HttpListenerContext ctx;
                 try { ctx = await listener.GetContextAsync(); }
                 catch { return; }
-                var (status, body) = routes.TryGetValue(ctx.Request.Url.AbsolutePath, out var r) ? r : (404, new byte[0]);
-                ctx.Response.StatusCode = status;
+                if (!routes.TryGetValue(ctx.Request.Url.AbsolutePath, out byte[] body))
+                {
+                    ctx.Response.StatusCode = 404;
+                    body = new byte[0];
+                }
                 ctx.Response.ContentLength64 = body.Length;
                 try { await ctx.Response.OutputStream.WriteAsync(body, 0, body.Length); }
                 catch { }
