@@ -200,7 +200,7 @@ namespace VBrowserLauncher
                 CloseBtn.IsEnabled = true;
                 Core.TryDelete(setupFile);
 
-                if (code != 0 || !File.Exists(Path.Combine(dir, "V Browser.exe")))
+                if (code != 0 || !File.Exists(Path.Combine(dir, Core.ExeName)))
                     throw new LauncherException("err_install");
 
                 Done(alreadyThere: false);
@@ -254,7 +254,7 @@ namespace VBrowserLauncher
             try
             {
                 string dir = installDir ?? Core.DefaultInstallDir;
-                string exe = Path.Combine(dir, "V Browser.exe");
+                string exe = Path.Combine(dir, Core.ExeName);
                 if (File.Exists(exe))
                     Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe) });
             }
