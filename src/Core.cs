@@ -29,8 +29,7 @@ namespace VBrowserLauncher
         public static Uri CheckUrl(string raw, Uri baseUri)
         {
             if (!Uri.TryCreate(baseUri, raw, out Uri u)) throw new LauncherException("err_manifest");
-            bool loopback = u.IsLoopback;
-            if (u.Scheme != Uri.UriSchemeHttps && !(u.Scheme == Uri.UriSchemeHttp && loopback))
+            if (u.Scheme != Uri.UriSchemeHttps && !(u.Scheme == Uri.UriSchemeHttp && u.IsLoopback))
                 throw new LauncherException("err_manifest");
             return u;
         }
